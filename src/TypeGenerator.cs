@@ -219,10 +219,10 @@ public class {modelType.Name}Formatter : IMessagePackFormatter<{modelType.Name}>
 				return $"\n        writer.Write( value.{field.FieldName}.ToBinary() );";
 			if (type == typeof( decimal ))
 				return "\n        NativeDecimalFormatter.Instance.Serialize( ref writer, " + fieldAccessor + ", options );";
-			// An interface-typed reference goes on the wire as the referenced object's _Id, or 0
-			// when the field is null. The proxy sees only that int.
+			// An interface-typed reference goes on the wire as the referenced DataObject's _Id, or 0
+			// when the field is null (or not a DataObject). The proxy sees only that int.
 			if (type.IsInterface)
-				return $"\n        writer.Write( (int)(( {fieldAccessor} is DataObject ido{field.Index} ? ido{field.Index}._Id : {fieldAccessor} ) ?? 0 ) );";
+				return $"\n        writer.Write( {fieldAccessor} is DataObject ido{field.Index} ? (int)ido{field.Index}._Id : 0 );";
 
 			return "\n        writer.Write(value." + field.FieldName + ");";
 		}
