@@ -6,8 +6,7 @@ namespace ALBELOR.RPC
 	public class TypeGenerator
 	{
 		/// <summary>
-		/// These builders are static and only ever appended to, so a second call to Generate in the
-		/// same process writes every type twice into the output files.
+		/// These builders are static; each call to Generate clears them before it appends.
 		/// </summary>
 		private static StringBuilder
 			FormatterCode = new StringBuilder(),
@@ -47,6 +46,9 @@ namespace ALBELOR.RPC
 			var modelTypes = modelAssembly.GetTypes().Where( isModelTypeToGenerate ).ToArray();
 			if (modelTypes.Length == 0)
 				throw new Exception( "no model types found in assembly with base type albelor.data.dataobject" );
+
+			foreach (var code in new[] { FormatterCode, ProxyCode, WorkspaceInterfaceCode, WorkspaceImplementationCode })
+				code.Clear();
 
 			FormatterCode.Append( $@"// generated code, do not touch!
 using System;
