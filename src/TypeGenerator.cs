@@ -218,7 +218,7 @@ public class {modelType.Name}Formatter : IMessagePackFormatter<{modelType.Name}>
 				return "\n        writer.Write( (int)" + fieldAccessor + " );";
 			// ToBinary keeps the DateTime Kind, and the reader restores the value with FromBinary.
 			if (type == typeof( DateTime ))
-				return $"\n        writer.Write( value.{field.FieldName}.ToBinary() );";
+				return $"\n        writer.Write( {fieldAccessor}.ToBinary() );";
 			if (type == typeof( decimal ))
 				return "\n        NativeDecimalFormatter.Instance.Serialize( ref writer, " + fieldAccessor + ", options );";
 			// An interface-typed reference goes on the wire as the referenced DataObject's _Id, or 0
@@ -226,7 +226,7 @@ public class {modelType.Name}Formatter : IMessagePackFormatter<{modelType.Name}>
 			if (type.IsInterface)
 				return $"\n        writer.Write( {fieldAccessor} is DataObject ido{field.Index} ? (int)ido{field.Index}._Id : 0 );";
 
-			return "\n        writer.Write(value." + field.FieldName + ");";
+			return "\n        writer.Write(" + fieldAccessor + ");";
 		}
 		private static string ReadFieldCode( DataField field )
 		{
